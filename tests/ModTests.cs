@@ -25,6 +25,7 @@ public sealed class ModTests : IDisposable
         Build.Available = Chat.Available = Spawn.Available = true;
         Spawn.WorldRunning = false;
         Chat.Commands.Clear();
+        Directory.Delete(_dir, true);
     }
 
     private SchematicsMod Load()
