@@ -102,7 +102,7 @@ public sealed class SchematicsMod : Mod
                                      : $"schematics: outpost '{o.Key}' not placed: {applied.Error}");
             }
         }
-        catch (System.Exception ex) { Log.Error(ex, "schematics: start failed"); }
+        catch (Exception ex) { Log.Error(ex, "schematics: start failed"); }
     }
 
     /// <summary>
