@@ -59,7 +59,7 @@ public sealed class SchematicsMod : Mod
         // The `schematic` command family. Only when chat is there.
         if (Chat.Available) _commands = BuildCommands.Register();
         // Paste needs the world: ticks run before there is one.
-        Start();
+        _ = Start();
     }
 
     public override void OnUnload() => _commands?.Dispose();
